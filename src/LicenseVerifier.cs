@@ -118,7 +118,8 @@ public static class LicenseVerifier
         try
         {
             var handler = new JwtSecurityTokenHandler();
-            using var rsa = RSA.Create();
+            // Not disposed: the library caches the signature provider that holds this key.
+            var rsa = RSA.Create();
             rsa.FromXmlString(LicenseKeys.PublicKeyXml);
 
             var validationParameters = new Microsoft.IdentityModel.Tokens.TokenValidationParameters
