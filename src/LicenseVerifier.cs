@@ -179,8 +179,20 @@ public static class LicenseVerifier
         var token = document.RootElement.GetProperty("token").GetString()!;
 
         // The returned token is checked with the same public key, and DaysRemaining comes from its
-        // exp claim as in the offline path.
-        var expClaim = ValidateToken(token)!.Claims.First(c => c.Type == "exp").Value;
+        // exp claim as in the offline path. A token that fails the check comes back as a failed
+        // result with Token left empty.
+        var jwtToken = ValidateToken(token);
+        if (jwtToken == null)
+        {
+            return new OnlineValidationResult
+            {
+                Token = string.Empty,
+                ValidationSuccessful = false,
+                Message = "El token recibido no es válido o no se pudo validar."
+            };
+        }
+
+        var expClaim = jwtToken.Claims.First(c => c.Type == "exp").Value;
         var expDate = DateTimeOffset.FromUnixTimeSeconds(long.Parse(expClaim)).UtcDateTime;
 
         return new OnlineValidationResult

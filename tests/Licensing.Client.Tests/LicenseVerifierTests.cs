@@ -63,8 +63,11 @@ public class LicenseVerifierTests
     [Fact]
     public async Task VerifyOnlineTokenAsync_DoesNotAcceptReturnedTokenWithForeignSignature()
     {
-        await Assert.ThrowsAnyAsync<Exception>(() =>
-            PostAsync(HttpStatusCode.OK, JsonSerializer.Serialize(new { token = ForeignToken() }), Server));
+        var (result, _) = await PostAsync(HttpStatusCode.OK, JsonSerializer.Serialize(new { token = ForeignToken() }), Server);
+
+        Assert.False(result.ValidationSuccessful);
+        Assert.Equal(string.Empty, result.Token);
+        Assert.Equal("El token recibido no es válido o no se pudo validar.", result.Message);
     }
 
     // Carries every claim the offline check reads, valid for Server, but signed with a new key.
